@@ -68,7 +68,8 @@ namespace QuantumUpdateManager
 
         private async Task UpdateLoopAsync(CancellationToken token)
         {
-            await Task.Delay(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+            try { await Task.Delay(TimeSpan.FromSeconds(30), token).ConfigureAwait(false); }
+            catch (OperationCanceledException) { return; }
 
             while (!token.IsCancellationRequested)
             {

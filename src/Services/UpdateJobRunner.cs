@@ -1,6 +1,7 @@
 using QuantumUpdateManager.Models;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -22,7 +23,7 @@ namespace QuantumUpdateManager.Services
             Timeout = TimeSpan.FromMinutes(10)
         };
 
-        private const string VersionJsonUrl = "https://updates.example/servis/version.json";
+        private static readonly string VersionJsonUrl = ConfigurationManager.AppSettings["VersionJsonUrl"];
 
         public UpdateJobRunner()
         {
@@ -254,7 +255,7 @@ namespace QuantumUpdateManager.Services
                 using (var archive = ZipFile.Open(backupPath, ZipArchiveMode.Create))
                 {
                     var files = Directory.GetFiles(service.ServiceDirectory, "*.*", SearchOption.AllDirectories)
-                        .Where(f => !f.Contains("\\Backups\\") && !f.Contains("\\Logs\\"))
+                        .Where(f => !f.Contains("\\Backups\\") && !f.Contains("/Backups/") && !f.Contains("\\Logs\\") && !f.Contains("/Logs/"))
                         .ToList();
 
                     foreach (var file in files)
@@ -290,7 +291,7 @@ namespace QuantumUpdateManager.Services
                 if (!File.Exists(backupPath)) return;
 
                 var files = Directory.GetFiles(targetDirectory, "*.*", SearchOption.AllDirectories)
-                    .Where(f => !f.Contains("\\Backups\\") && !f.Contains("\\Logs\\"))
+                    .Where(f => !f.Contains("\\Backups\\") && !f.Contains("/Backups/") && !f.Contains("\\Logs\\") && !f.Contains("/Logs/"))
                     .ToList();
 
                 foreach (var file in files)
@@ -391,7 +392,8 @@ namespace QuantumUpdateManager.Services
                     FlattenSingleRootFolder(tempExtractDir);
 
                     var files = Directory.GetFiles(targetDirectory, "*.*", SearchOption.AllDirectories)
-                        .Where(f => !f.Contains("\\Logs\\") && !f.Contains("\\Backups\\") && !f.Contains("\\Ayarlar\\"))
+                        .Where(f => !f.Contains("\\Logs\\") && !f.Contains("/Logs/") && !f.Contains("\\Backups\\") && !f.Contains("/Backups/") &&
+                                    !f.Contains("\\Ayarlar\\") && !f.Contains("/Ayarlar/"))
                         .ToList();
 
                     foreach (var file in files)
@@ -476,7 +478,7 @@ namespace QuantumUpdateManager.Services
         {
             try
             {
-                var servisDir = AppDomain.CurrentDomain.BaseDirectory;
+                var servisDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var rootDir = Directory.GetParent(servisDir)?.FullName;
                 
                 if (string.IsNullOrWhiteSpace(rootDir)) return;
