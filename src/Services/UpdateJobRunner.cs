@@ -133,7 +133,7 @@ namespace QuantumUpdateManager.Services
                         var imagePath = key.GetValue("ImagePath") as string;
                         if (!string.IsNullOrWhiteSpace(imagePath))
                         {
-                            imagePath = imagePath.Trim('"');
+                            imagePath = imagePath.StartsWith("\"") ? imagePath.Substring(1).Split('"')[0] : imagePath.Trim('"');
                             var spaceIndex = imagePath.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
                             if (spaceIndex > 0)
                             {
@@ -204,7 +204,14 @@ namespace QuantumUpdateManager.Services
             }
             Helpers.LogHelper.LogYaz("  ✓ Yedek alındı");
 
-            bool wasRunning = await StopServiceAsync(service.ServiceName, token).ConfigureAwait(false);
+            bool? stopped = await StopServiceAsync(service.ServiceName, token).ConfigureAwait(false);
+            if (stopped == null)
+            {
+                Helpers.LogHelper.LogHata("  ✗ Servis durdurulamadı");
+                await StartServiceAsync(service.ServiceName, token).ConfigureAwait(false);
+                return;
+            }
+            bool wasRunning = stopped.Value;
 
             Helpers.LogHelper.LogYaz("  ▶ Paket indiriliyor...");
             string zipPath = await DownloadPackageAsync(package.DownloadUrl, token).ConfigureAwait(false);
@@ -299,7 +306,15 @@ namespace QuantumUpdateManager.Services
                     try { File.Delete(file); } catch { }
                 }
 
-                ZipFile.ExtractToDirectory(backupPath, targetDirectory);
+                using (var archive = ZipFile.OpenRead(backupPath))
+                {
+                    foreach (var entry in archive.Entries)
+                    {
+                        var targetPath = Path.Combine(targetDirectory, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                        try { entry.ExtractToFile(targetPath, true); } catch { }
+                    }
+                }
                 Helpers.LogHelper.LogYaz("  ✓ Yedekten geri yüklendi");
             }
             catch (Exception ex)
@@ -308,7 +323,7 @@ namespace QuantumUpdateManager.Services
             }
         }
 
-        private async Task<bool> StopServiceAsync(string serviceName, CancellationToken token)
+        private async Task<bool?> StopServiceAsync(string serviceName, CancellationToken token)
         {
             try
             {
@@ -327,6 +342,7 @@ namespace QuantumUpdateManager.Services
             catch (Exception ex)
             {
                 Helpers.LogHelper.LogHata("  Servis durdurma hatası: " + ex.Message);
+                return null;
             }
             return false;
         }
@@ -389,7 +405,7 @@ namespace QuantumUpdateManager.Services
                 {
                     await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, tempExtractDir), token).ConfigureAwait(false);
 
-                    FlattenSingleRootFolder(tempExtractDir);
+                    if (!FlattenSingleRootFolder(tempExtractDir)) return false;
 
                     var files = Directory.GetFiles(targetDirectory, "*.*", SearchOption.AllDirectories)
                         .Where(f => !f.Contains("\\Logs\\") && !f.Contains("/Logs/") && !f.Contains("\\Backups\\") && !f.Contains("/Backups/") &&
@@ -444,7 +460,7 @@ namespace QuantumUpdateManager.Services
             }
         }
 
-        private void FlattenSingleRootFolder(string directory)
+        private bool FlattenSingleRootFolder(string directory)
         {
             try
             {
@@ -470,8 +486,9 @@ namespace QuantumUpdateManager.Services
                     
                     Directory.Delete(tempDir, false);
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         private void SyncConfigurationFiles(string targetServiceDirectory)
@@ -581,7 +598,10 @@ namespace QuantumUpdateManager.Services
                     configDoc.Save(configFile);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Helpers.LogHelper.LogHata("    Connection string senkronizasyonu hatası: " + ex.Message);
+            }
         }
 
         private class ServiceInfo

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -29,6 +30,7 @@ namespace QuantumUpdateManager.Tests
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
         private readonly List<string> _services = new List<string>();
+        private string _locked;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "QuantumTest_" + Guid.NewGuid().ToString("N"));
         private readonly string _servisControl = Path.Combine(
             Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).FullName, "QuantumServisControl");
@@ -43,6 +45,8 @@ namespace QuantumUpdateManager.Tests
         public void Dispose()
         {
             _listener.Close();
+            if (_locked != null)
+                Chattr("-i", _locked);
             foreach (var name in _services)
                 Registry.LocalMachine.DeleteSubKeyTree(ServicesKey + name, false);
             Directory.Delete(_root, true);
@@ -53,7 +57,7 @@ namespace QuantumUpdateManager.Tests
         [Fact]
         public void Outdated_service_is_backed_up_replaced_synced_and_started_again()
         {
-            var dir = Register("QuantumBankService", Eski);
+            var dir = Register("QuantumBankService", Eski, " -servis");
             Write(dir, "eski.dll", "eski");
             Write(dir, "Logs/servis.log", "log");
             Write(dir, "Ayarlar/yerel.cfg", "yerel");
@@ -106,12 +110,16 @@ namespace QuantumUpdateManager.Tests
         public void Package_that_is_not_a_zip_is_rolled_back_and_service_started_again()
         {
             var dir = Register("QuantumEticaretService", Eski);
+            Write(dir, "lib/eski.dll", "eski");
+            _locked = Write(dir, "kilitli.dll", "kilitli");
+            Chattr("+i", _locked);
             _files["/paket/eticaret.zip"] = Encoding.UTF8.GetBytes("zip değil");
             Publish("QuantumEticaretServisi", "/paket/eticaret.zip");
 
             CheckAsService();
 
             Assert.Equal("eski", File.ReadAllText(Path.Combine(dir, "QuantumEticaretService.exe")));
+            Assert.Equal("eski", File.ReadAllText(Path.Combine(dir, "lib", "eski.dll")));
             Assert.Single(Directory.GetFiles(Path.Combine(dir, "Backups")));
             Assert.Equal(ServiceControllerStatus.Running, Status("QuantumEticaretService"));
         }
@@ -143,18 +151,31 @@ namespace QuantumUpdateManager.Tests
             }
         }
 
-        private string Register(string name, DateTime exeTime)
+        private string Register(string name, DateTime exeTime, string arguments = "")
         {
             var dir = Path.Combine(_root, name);
             var exe = Write(dir, name + ".exe", "eski");
             File.SetLastWriteTimeUtc(exe, exeTime);
             using (var key = Registry.LocalMachine.CreateSubKey(ServicesKey + name))
             {
-                key.SetValue("ImagePath", "\"" + exe + "\"");
+                key.SetValue("ImagePath", "\"" + exe + "\"" + arguments);
                 key.SetValue("Status", (int)ServiceControllerStatus.Running, RegistryValueKind.DWord);
             }
             _services.Add(name);
             return dir;
+        }
+
+        /// <summary>
+        /// An immutable file can be neither deleted nor written, even by root: the nearest thing here to a file
+        /// that a running process holds open on Windows.
+        /// </summary>
+        private static void Chattr(string flag, string path)
+        {
+            using (var process = Process.Start("chattr", flag + " \"" + path + "\""))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
         }
 
         private static ServiceControllerStatus Status(string name)
